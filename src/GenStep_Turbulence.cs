@@ -188,13 +188,12 @@ public class GenStep_Turbulence : GenStep
             {
                 try
                 {
-                    // A stored pawn is spawned alive and killed at once, which leaves its corpse
-                    // on the recorded cell.
-                    GenSpawn.Spawn((pawnData.pawn ??
-                                    PawnGenerator.GeneratePawn(pawnData.kind)
-                                ), pawnData.pos, map);
-                    if (pawnData.pawn is { Spawned: true })
-                        pawnData.pawn.Kill(null);
+                    // The stored pawn, or a fresh one of the kind, is spawned alive and killed at
+                    // once, which leaves its corpse on the recorded cell.
+                    var corpsePawn = pawnData.pawn ?? PawnGenerator.GeneratePawn(pawnData.kind);
+                    GenSpawn.Spawn(corpsePawn, pawnData.pos, map);
+                    if (corpsePawn is { Spawned: true })
+                        corpsePawn.Kill(null);
                 }
                 catch (Exception e)
                 {
