@@ -23,7 +23,7 @@ public class DefOfAttribute : Attribute;
 [DefOf] public static class MessageTypeDefOf { public static MessageTypeDef NegativeEvent; }
 
 public class Plant : ThingWithComps { public float Growth { get; set; } }
-public class Book : ThingWithComps { public bool generated; public void GenerateBook() => generated = true; }
+public class Book : ThingWithComps { public void GenerateBook() { } }
 public class Apparel : ThingWithComps;
 public class UnfinishedThing : ThingWithComps;
 public class Building_GravEngine : Building;

@@ -9,11 +9,7 @@ namespace UnityEngine
     public class Texture2D { public string name; }
     public class Material { public Texture2D mainTexture; }
 
-    public struct Color(float r, float g, float b, float a)
-    {
-        public float r = r, g = g, b = b, a = a;
-        public static Color white => new(1, 1, 1, 1);
-    }
+    public struct Color(float r, float g, float b, float a) { public static Color white => new(1, 1, 1, 1); }
 }
 
 namespace LudeonTK

@@ -123,11 +123,7 @@ public class Thing : IExposable
         Map = null;
     }
 
-    public virtual void ExposeData()
-    {
-        Scribe_Defs.Look(ref def, "def");
-        Scribe_Values.Look(ref stackCount, "stackCount", 1);
-    }
+    public virtual void ExposeData() => Scribe_Defs.Look(ref def, "def");
 }
 
 public class ThingWithComps : Thing;
@@ -315,7 +311,7 @@ public class FogGrid : CellGrid<bool>
     public void Refog(CellRect rect) { foreach (var c in rect.Cells) this[c] = true; }
 }
 
-public class MapEvents { public event Action MapFogged; public void Notify_MapFogged() => MapFogged?.Invoke(); }
+public class MapEvents { public void Notify_MapFogged() { } }
 public enum TraverseMode { PassAllDestroyableThingsNotWater }
 public struct TraverseParms { public TraverseMode mode; public static TraverseParms For(TraverseMode mode) => new() { mode = mode }; }
 

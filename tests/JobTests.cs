@@ -26,6 +26,7 @@ public class JobTests
         Assert.Equal("ST_Turbulence ST_GeneratorSpace ST_TurbulenceCondition", $"{ST_DefOf.ST_Turbulence} {ST_DefOf.ST_GeneratorSpace} {ST_DefOf.ST_TurbulenceCondition}");
         Assert.IsType<Turbulence>(WorldObjectMaker.MakeWorldObject(ST_DefOf.ST_Turbulence));
         Assert.Equal(["GenerateMap", "InitiateTakeoff", "Select"], Harmony.GetAllPatchedMethods().Select(m => m.Name).Order());
+        Assert.Equal(["TurbulenceEnemyArrived", "TurbulenceLabel", "TurbulenceSkip", "TurbulenceText"], LanguageDatabase.keyed.Keys.Order());
         Assert.Equal("Jumps to another place in 10 days.", "TurbulenceSkip".Translate(10));
         Assert.Equal("Red Blades have arrived at the space turbulence.", "TurbulenceEnemyArrived".Translate("Red Blades"));
     }
