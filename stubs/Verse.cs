@@ -363,8 +363,9 @@ public static class CellFinder
 
     public static bool TryFindRandomCell(Map map, Predicate<IntVec3> validator, out IntVec3 result)
     {
-        result = map.AllCells.OrderBy(_ => Rand.Value).FirstOrDefault(c => validator(c));
-        return validator(result);
+        var found = map.AllCells.OrderBy(_ => Rand.Value).Where(c => validator(c)).Take(1).ToList();
+        result = found.FirstOrDefault();
+        return found.Count > 0;
     }
 }
 
