@@ -17,9 +17,9 @@ public static class PatchMain
 {
     static PatchMain()
     {
-        var h = new Harmony("ST_Patch");
+        var harmony = new Harmony("ST_Patch");
         // PatchAll applies every HarmonyPatch class in this assembly at startup.
-        h.PatchAll(Assembly.GetExecutingAssembly());
+        harmony.PatchAll(Assembly.GetExecutingAssembly());
     }
 }
 
@@ -83,14 +83,14 @@ public class Patch_Launch
             )
            )
         {
-            var t = (Turbulence)WorldObjectMaker.MakeWorldObject(ST_DefOf.ST_Turbulence);
-            t.data = new MapData();
-            t.data.Save(startMap);
-            t.Tile = planetTile;
+            var turbulence = (Turbulence)WorldObjectMaker.MakeWorldObject(ST_DefOf.ST_Turbulence);
+            turbulence.data = new MapData();
+            turbulence.data.Save(startMap);
+            turbulence.Tile = planetTile;
             // 60000 ticks make a day, so the site stays hidden for 3 to 29 days; for example, a
             // roll of 10 gives 600000 ticks.
-            t.timeToShow = 60000 * Rand.Range(3, 30);
-            Find.World.worldObjects.Add(t);
+            turbulence.timeToShow = 60000 * Rand.Range(3, 30);
+            Find.World.worldObjects.Add(turbulence);
         }
     }
 }

@@ -59,9 +59,9 @@ public class Turbulence : MapParent
         alsoRemoveWorldObject = false;
         if (Map.mapPawns.AnyPawnBlockingMapRemoval) return false;
 
-        foreach (var map1 in Find.World.pocketMaps.ToList())
+        foreach (var pocketMap in Find.World.pocketMaps.ToList())
         {
-            if (map1.sourceMap == Map && map1.Map.mapPawns.AnyPawnBlockingMapRemoval) return false;
+            if (pocketMap.sourceMap == Map && pocketMap.Map.mapPawns.AnyPawnBlockingMapRemoval) return false;
         }
 
         if (ModsConfig.OdysseyActive && Map.listerThings.AnyThingWithDef(ThingDefOf.GravAnchor))
@@ -110,8 +110,8 @@ public class Turbulence : MapParent
     public void StartShow()
     {
         timeToShow = 0;
-        Find.World.worldObjects.TryGetWorldObjectAt(Tile, out GravshipLaunch destroy);
-        destroy?.Destroy();
+        Find.World.worldObjects.TryGetWorldObjectAt(Tile, out GravshipLaunch launch);
+        launch?.Destroy();
 
         Find.LetterStack.ReceiveLetter(
             "TurbulenceLabel".Translate(), "TurbulenceText".Translate(),
