@@ -34,19 +34,19 @@ public class GenStep_Turbulence : GenStep
                 map.terrainGrid.SetTerrain(cell, TerrainDefOf.Soil);
             }
 
-            foreach (var terr in data.terrains)
+            foreach (var terrainData in data.terrains)
             {
                 try
                 {
                     // An unknown name gives null and that def's rects are skipped; the catch
                     // covers any other failure for this def only.
-                    var terrainDef = TerrainDef.Named(terr.def);
+                    var terrainDef = TerrainDef.Named(terrainData.def);
                     if (terrainDef is null) continue;
-                    foreach (var terrainCell in terr.rects)
+                    foreach (var rect in terrainData.rects)
                     {
-                        foreach (var intVec3 in terrainCell.Cells)
+                        foreach (var cell in rect.Cells)
                         {
-                            map.terrainGrid.SetTerrain(intVec3, terrainDef);
+                            map.terrainGrid.SetTerrain(cell, terrainDef);
                         }
                     }
                 }
@@ -56,17 +56,17 @@ public class GenStep_Turbulence : GenStep
                 }
             }
 
-            foreach (var rff in data.roofs)
+            foreach (var roofData in data.roofs)
             {
                 try
                 {
-                    var roofDef = DefDatabase<RoofDef>.GetNamed(rff.def);
+                    var roofDef = DefDatabase<RoofDef>.GetNamed(roofData.def);
                     if (roofDef is null) continue;
-                    foreach (var roofCell in rff.rects)
+                    foreach (var rect in roofData.rects)
                     {
-                        foreach (var intVec3 in roofCell.Cells)
+                        foreach (var cell in rect.Cells)
                         {
-                            map.roofGrid.SetRoof(intVec3, roofDef);
+                            map.roofGrid.SetRoof(cell, roofDef);
                         }
                     }
                 }
@@ -121,9 +121,9 @@ public class GenStep_Turbulence : GenStep
 
                         // Grouped entries spawn one identical thing, with the recorded count and
                         // rotation, on every cell of every rect.
-                        foreach (var rot in thingData.rects)
+                        foreach (var rect in thingData.rects)
                         {
-                            foreach (var intVec3 in rot.Cells)
+                            foreach (var cell in rect.Cells)
                             {
                                 var thing = ThingMaker.MakeThing(def,
                                     thingData.stuff is not null
@@ -133,7 +133,7 @@ public class GenStep_Turbulence : GenStep
                                 if (thing is Plant plant) plant.Growth = Rand.Range(0.1f, 1);
                                 thing.stackCount = thingData.count;
                                 thing.Rotation = thingData.rot;
-                                GenSpawn.Spawn(thing, intVec3, map, thingData.rot);
+                                GenSpawn.Spawn(thing, cell, map, thingData.rot);
                                 if (thing.def.CanHaveFaction)
                                 {
                                     thing.SetFaction(Faction.OfAncientsHostile);
