@@ -36,7 +36,7 @@ public class MapData : IExposable
         var data = new MapData();
         size = map.Size;
         SaveThings(map.listerThings.AllThings);
-        SavePoss(map, map.AllCells.ToList());
+        SaveCells(map, map.AllCells.ToList());
         // The loop iterates a copy of the pawn list, so it is unaffected if the list changes while
         // pawns are duplicated.
         foreach (var pawn in map.mapPawns.AllPawns.ListFullCopy())
@@ -119,57 +119,46 @@ public class MapData : IExposable
     /// roof is recorded only on roofed cells. Terrain is recorded for every cell except one with no
     /// terrain or with QE_Null.
     /// </summary>
-    private void SavePoss(Map map, List<IntVec3> poss)
+    private void SaveCells(Map map, List<IntVec3> cells)
     {
-        foreach (var pos in poss)
+        foreach (var pos in cells)
         {
-            var localPos = pos;
             if (map.roofGrid.Roofed(pos))
             {
                 var roof = map.roofGrid.RoofAt(pos);
                 var roofData = roofs.Find(r => r.def == roof.defName);
                 if (roofData is not null)
                 {
-                    roofData.allPos.Add(localPos);
+                    roofData.allPos.Add(pos);
                 }
                 else
                 {
-                    roofs.Add(new DefData { def = roof.defName, allPos = [localPos] });
+                    roofs.Add(new DefData { def = roof.defName, allPos = [pos] });
                 }
             }
 
             var terrain = pos.GetTerrain(map);
             if (terrain is null) continue;
             if (terrain.defName == "QE_Null") continue;
+            var terrainData = terrains.Find(r => r.def == terrain.defName);
+            if (terrainData is not null)
             {
-                var terrainData = terrains.Find(r => r.def == terrain.defName);
-                if (terrainData is not null)
-                {
-                    terrainData.allPos.Add(localPos);
-                }
-                else
-                {
-                    terrains.Add(new DefData { def = terrain.defName, allPos = [localPos] });
-                }
+                terrainData.allPos.Add(pos);
+            }
+            else
+            {
+                terrains.Add(new DefData { def = terrain.defName, allPos = [pos] });
             }
         }
 
         // GetRect empties each allPos, so after these passes only the rects hold the positions.
-        terrains.ToList().ForEach(t =>
-        {
-            var cellRects = GetRect(t.allPos);
-            t.rects = cellRects;
-        });
-        roofs.ToList().ForEach(t =>
-        {
-            var cellRects = GetRect(t.allPos);
-            t.rects = cellRects;
-        });
+        terrains.ForEach(t => t.rects = GetRect(t.allPos));
+        roofs.ForEach(t => t.rects = GetRect(t.allPos));
     }
 
     private void SaveThings(List<Thing> things)
     {
-        var copy = new List<ThingData>();
+        var grouped = new List<ThingData>();
         foreach (var thing in things)
         {
             // Pawns, gas, unfinished and minified things and statues are not recorded. Corpses go
@@ -183,15 +172,15 @@ public class MapData : IExposable
             var pos = thing.Position;
             if (thing is Corpse corpse)
             {
-                var data1 = new PawnData { pos = pos };
-                corpses.Add(data1);
+                var corpseData = new PawnData { pos = pos };
+                corpses.Add(corpseData);
                 if (corpse.InnerPawn.duplicate is not null)
                 {
-                    data1.pawn = Find.PawnDuplicator.Duplicate(corpse.InnerPawn);
+                    corpseData.pawn = Find.PawnDuplicator.Duplicate(corpse.InnerPawn);
                 }
                 else
                 {
-                    data1.kind = corpse.InnerPawn.kindDef;
+                    corpseData.kind = corpse.InnerPawn.kindDef;
                 }
 
                 continue;
@@ -201,21 +190,21 @@ public class MapData : IExposable
             // Things match by def, stuff, stack count and rotation. The first match becomes the
             // entry and later matches add their positions, so ten identical walls give a single
             // entry.
-            var toChange = copy.Find(d => d.Equals_Def(data));
+            var toChange = grouped.Find(d => d.Equals_Def(data));
             if (toChange is not null)
             {
                 toChange.allPos.Add(pos);
             }
             else
             {
-                copy.Add(new ThingData(thing, pos));
+                grouped.Add(data);
             }
         }
 
         // Entries that matched more than once add their own pos, set pos to IntVec3.Zero and turn
         // all their cells into rects. Single things keep pos and have no rects, which is how
         // GenStep_Turbulence tells the two apart.
-        copy.ForEach(d =>
+        grouped.ForEach(d =>
         {
             if (d.allPos.Any())
             {
@@ -248,16 +237,10 @@ public class MapData : IExposable
             var startZ = first.z;
             var endX = first.x;
             var endZ = first.z;
-            while (true)
+            while (allPos.Contains(first + IntVec3.East))
             {
-                if (allPos.Contains(first + IntVec3.East))
-                {
-                    first.x++;
-                    endX++;
-                    continue;
-                }
-
-                break;
+                first.x++;
+                endX++;
             }
 
             var upCheck = true;
