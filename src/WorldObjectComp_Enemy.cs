@@ -57,7 +57,7 @@ namespace SpaceTurbulence
                         {
                             // Each pawn draws its cell on its own, so several pawns may land on
                             // the same cell.
-                            _ = GenSpawn.Spawn(pawn, points.RandomElement(), map, WipeMode.Vanish);
+                            GenSpawn.Spawn(pawn, points.RandomElement(), map, WipeMode.Vanish);
                         }
                     }                    
                 }
@@ -107,7 +107,7 @@ namespace SpaceTurbulence
                             List<IntVec3> points = GenRadial.RadialCellsAround(position, 10, true).ToList().FindAll(c => c.Walkable(map));
                             foreach (Pawn pawn in pawns)
                             {
-                                _ = GenSpawn.Spawn(pawn, points.RandomElement(), map, WipeMode.Vanish);
+                                GenSpawn.Spawn(pawn, points.RandomElement(), map, WipeMode.Vanish);
                             }
                             // Only groups that actually spawned send a message, which names the
                             // faction and points at the defended cell.
